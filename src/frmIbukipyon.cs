@@ -126,9 +126,9 @@ namespace ibukipyon
 		private void timerClipBoardWatcher_Tick(object sender, System.EventArgs e) {
 			IDataObject iData = Clipboard.GetDataObject();
 
-			// Non-text clipboard content leaves the label and button state from the previous tick
-			// untouched.
-			if (iData.GetDataPresent(DataFormats.Text)) {
+			// An empty clipboard (null) or non-text content leaves the label and button state from
+			// the previous tick untouched.
+			if (iData != null && iData.GetDataPresent(DataFormats.Text)) {
 				try {
 					lblIp.Text = CheckIpAddress(iData.GetData(DataFormats.Text).ToString());
 					btnLaunch.Enabled = true;
@@ -168,7 +168,7 @@ namespace ibukipyon
 			// connect at startup.
 			IDataObject iData = Clipboard.GetDataObject();
 
-			if (iData.GetDataPresent(DataFormats.Text)) {
+			if (iData != null && iData.GetDataPresent(DataFormats.Text)) {
 				try {
 					lblIp.Text = CheckIpAddress(iData.GetData(DataFormats.Text).ToString());
 					btnLaunch.Enabled = true;
