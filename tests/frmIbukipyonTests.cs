@@ -174,13 +174,21 @@ namespace ibukipyon
 		}
 
 		/// <summary>
-		/// 新しい X ディスプレイのように、クリップボードを誰も持たない状態にします。
+		/// 新しい X ディスプレイのように、クリップボードを誰も持たない状態にします。持ち主になった
+		/// xclip を終わらせ、まだこのプロセスが持っていればやり直します。
 		/// </summary>
 		private void EmptyClipboard() {
-			Process xclip = Process.Start("xclip", "-selection clipboard -quiet -i /dev/null");
-			Thread.Sleep(300);
-			xclip.Kill();
-			xclip.WaitForExit();
+			for (int i = 0; i < 10 && Clipboard.GetDataObject() != null; i++) {
+				ProcessStartInfo info = new ProcessStartInfo("xclip", "-selection clipboard -quiet -i /dev/null");
+				info.UseShellExecute = false;
+				info.RedirectStandardError = true;
+				Process xclip = Process.Start(info);
+				xclip.StandardError.ReadLine();
+				Thread.Sleep(100);
+				xclip.Kill();
+				xclip.WaitForExit();
+				Thread.Sleep(100);
+			}
 		}
 
 		private void Tick() {
