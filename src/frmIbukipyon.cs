@@ -124,10 +124,14 @@ namespace ibukipyon
 		//------------------------------------------------------------------------------
 		#region ハンドルイベント
 		private void timerClipBoardWatcher_Tick(object sender, System.EventArgs e) {
-			IDataObject iData = Clipboard.GetDataObject();
+			IDataObject iData = null;
+			try {
+				iData = Clipboard.GetDataObject();
+			} catch (System.Runtime.InteropServices.ExternalException) {
+			}
 
-			// An empty clipboard (null) or non-text content leaves the label and button state from
-			// the previous tick untouched.
+			// An empty clipboard (null), one that another program holds open, or non-text content
+			// leaves the label and button state from the previous tick untouched.
 			if (iData != null && iData.GetDataPresent(DataFormats.Text)) {
 				try {
 					lblIp.Text = CheckIpAddress(iData.GetData(DataFormats.Text).ToString());
@@ -166,7 +170,11 @@ namespace ibukipyon
 
 			// Same check as the timer tick, but gated by mAutoConnectLaunch so a copied IP can
 			// connect at startup.
-			IDataObject iData = Clipboard.GetDataObject();
+			IDataObject iData = null;
+			try {
+				iData = Clipboard.GetDataObject();
+			} catch (System.Runtime.InteropServices.ExternalException) {
+			}
 
 			if (iData != null && iData.GetDataPresent(DataFormats.Text)) {
 				try {
@@ -201,10 +209,11 @@ namespace ibukipyon
 		#region 関数
 
 		private void IniLoader() {
+			StreamReader sr = null;
 			try {
 				string buf, work;
 				string[] sp;
-				StreamReader sr = new StreamReader("ibukipyon.ini", Encoding.GetEncoding("shift_jis"));
+				sr = new StreamReader("ibukipyon.ini", Encoding.GetEncoding("shift_jis"));
 
 				while (sr.Peek() > -1) {
 					buf = sr.ReadLine();
@@ -243,6 +252,9 @@ namespace ibukipyon
 
 				sr.Close();
 			} catch (Exception ex) {
+				if (sr != null) {
+					sr.Close();
+				}
 				MessageBox.Show(ex.Message.ToString(), "エラー");
 				this.Close();
 			}
