@@ -200,7 +200,7 @@ namespace ibukipyon
 				mArg = "-i" + lblIp.Text + " -p" + mPort;
 				Process.Start(mCasterPath, mArg);
 			} catch (Exception ex) {
-				MessageBox.Show(ex.Message.ToString(), "エラー");
+				MessageBox.Show(ex.Message, "エラー");
 			}
 		}
 		#endregion
@@ -255,7 +255,7 @@ namespace ibukipyon
 				if (sr != null) {
 					sr.Close();
 				}
-				MessageBox.Show(ex.Message.ToString(), "エラー");
+				MessageBox.Show(ex.Message, "エラー");
 				this.Close();
 			}
 		}
