@@ -211,17 +211,16 @@ namespace ibukipyon
 		private void IniLoader() {
 			StreamReader sr = null;
 			try {
-				string buf, work;
+				string buf;
 				string[] sp;
 				sr = new StreamReader("ibukipyon.ini", Encoding.GetEncoding("shift_jis"));
 
 				while (sr.Peek() > -1) {
 					buf = sr.ReadLine();
 
-					work = buf;
 					// Only the text between the first and second '=' is used as the value; a line
 					// without '=' makes sp[1] throw, which aborts loading and closes the form.
-					sp = work.Split('=');
+					sp = buf.Split('=');
 					// Keys are matched by prefix, so "autoconnectcopy" must not be tested by a
 					// shorter key that it starts with.
 					if (!sp[0].StartsWith("#")) {
@@ -273,8 +272,7 @@ namespace ibukipyon
 
 			//Ipアドレスのバリデーション
 			try {
-				IPAddress ipaddr = IPAddress.Parse(ip);
-				return ipaddr.ToString();
+				return IPAddress.Parse(ip).ToString();
 			} catch (Exception ex) {
 				throw new Exception(ex.Message);
 			}
